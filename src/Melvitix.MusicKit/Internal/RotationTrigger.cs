@@ -1,0 +1,9 @@
+namespace Melvitix.MusicKit;
+
+internal enum RotationTrigger
+{
+    SetQueue,
+    Play,
+    Skip,
+    IdleTimer,
+}
