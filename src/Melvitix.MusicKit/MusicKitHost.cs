@@ -590,7 +590,7 @@ public sealed class MusicKitHost : IAsyncDisposable
     {
         var status = authorized
             ? MusicAuthorizationStatus.Authorized
-            : initial ? MusicAuthorizationStatus.NotDetermined : MusicAuthorizationStatus.Denied;
+            : initial ? MusicAuthorizationStatus.NotDetermined : MusicAuthorizationStatus.NotAuthorized;
 
         if (status == _authorizationStatus)
         {

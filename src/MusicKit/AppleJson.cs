@@ -50,7 +50,7 @@ internal static class AppleJson
 
         return new MusicPlaylist(
             Id: id,
-            Title: attributes is { } a ? String(a, "name") ?? string.Empty : string.Empty,
+            Name: attributes is { } a ? String(a, "name") ?? string.Empty : string.Empty,
             TrackCount: attributes is { } b ? Int(b, "trackCount") : null,
             IsLibrary: isLibrary);
     }
@@ -105,8 +105,8 @@ internal static class AppleJson
         return new MusicSong(
             Id: id,
             Title: String(attributes, "name") ?? String(attributes, "title") ?? string.Empty,
-            Artist: String(attributes, "artistName") ?? string.Empty,
-            Album: String(attributes, "albumName"),
+            ArtistName: String(attributes, "artistName") ?? string.Empty,
+            AlbumName: String(attributes, "albumName"),
             Duration: duration,
             CatalogId: catalogId,
             LibraryId: libraryId);
