@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
 using System.IO;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows.Interop;
 
 using Microsoft.Web.WebView2.Core;
@@ -25,7 +21,7 @@ internal sealed class HiddenWebView
 	static byte[] ReadResource(string name)
 	{
 		var full = "Melvitix.MusicKit.Web." + name;
-		var assembly = typeof(HiddenWebView).GetTypeInfo().Assembly;
+		var assembly = typeof(HiddenWebView).Assembly;
 		// Every app embeds this module at the same name, so the resource must
 		// come from this assembly and nowhere else.
 		using var stream = assembly.GetManifestResourceStream(full)
@@ -102,8 +98,7 @@ internal sealed class HiddenWebView
 
 			var host = new HiddenWebView(source, environment, controller, virtualHost, log);
 			host.Prepare();
-			var url = host.PageUri;
-			controller.CoreWebView2.Navigate(url);
+			controller.CoreWebView2.Navigate(host.PageUri);
 			return host;
 		}
 		catch (Exception ex) when (ex is not MusicKitException)
@@ -115,11 +110,10 @@ internal sealed class HiddenWebView
 
 	void Prepare()
 	{
-		var w = _controller.CoreWebView2;
-		w.AddWebResourceRequestedFilter("https://" + _virtualHost + "/*", CoreWebView2WebResourceContext.All);
-		w.WebResourceRequested += OnWebResourceRequested;
-		w.NewWindowRequested += OnNewWindowRequested;
-		w.NavigationCompleted += OnNavigationCompleted;
+		Core.AddWebResourceRequestedFilter("https://" + _virtualHost + "/*", CoreWebView2WebResourceContext.All);
+		Core.WebResourceRequested += OnWebResourceRequested;
+		Core.NewWindowRequested += OnNewWindowRequested;
+		Core.NavigationCompleted += OnNavigationCompleted;
 	}
 
 	// Serves the two embedded files from a virtual https:// origin instead of
@@ -133,13 +127,12 @@ internal sealed class HiddenWebView
 		var path = Uri.TryCreate(args.Request.Uri, UriKind.Absolute, out var parsed)
 			? parsed.AbsolutePath
 			: "/";
-		var payload = path switch
+		var (content, mime) = path switch
 		{
 			"/" or "/index.html" => (IndexHtml, "text/html; charset=utf-8"),
 			"/musickit-host.js" => (HostScript, "application/javascript; charset=utf-8"),
 			_ => ((byte[]?)null, (string?)null)
 		};
-		var (content, mime) = payload;
 		if (content is null || mime is null)
 		{
 			args.Response = _environment.CreateWebResourceResponse(null, 404, "Not Found", string.Empty);

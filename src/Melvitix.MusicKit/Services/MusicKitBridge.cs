@@ -1,7 +1,4 @@
-using System;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 
