@@ -8,8 +8,7 @@ namespace Melvitix.MusicKit;
 ///
 /// Everything here works on a <see cref="JsonElement"/> and never does IO,
 /// reflection, or reasoning about the network — that keeps it trivially unit
-/// testable. The shapes follow the documented JSON:API bodies in
-/// specs/apple-music-services-llm.md §3.
+/// testable. The shapes follow Apple's documented JSON:API bodies.
 /// </summary>
 internal static class AppleJson
 {
@@ -84,7 +83,7 @@ internal static class AppleJson
     /// <summary>
     /// A catalog or library song resource. Reads <c>name</c>, falling back to
     /// <c>title</c>, plus <c>artistName</c>, <c>albumName</c> and
-    /// <c>durationInMillis</c> — see specs/apple-music-services-llm.md §5.
+    /// <c>durationInMillis</c>.
     /// </summary>
     public static MusicSong? ReadSong(JsonElement item)
     {
@@ -117,7 +116,7 @@ internal static class AppleJson
     /// missing kind or <c>kind: "song"</c> counts as a song. This normalises
     /// them into "the id you would pass to the other endpoint", which is what
     /// <see cref="MusicSong.CatalogId"/> / <see cref="MusicSong.LibraryId"/>
-    /// mean — see specs/apple-music-services-llm.md §5.
+    /// mean.
     /// </summary>
     public static (string? CatalogId, string? LibraryId) ReadIdentifiers(JsonElement? playParams)
     {

@@ -8,8 +8,7 @@ namespace Melvitix.MusicKit;
 ///
 /// A single record with optional fields rather than a type hierarchy: the
 /// message kinds differ only in which fields are present and what <see cref="Type"/>
-/// says, and <see cref="Parse"/> must never throw. See
-/// specs/apple-music-services-llm.md §2 for the envelopes.
+/// says, and <see cref="Parse"/> must never throw.
 /// </summary>
 internal sealed record BridgeMessage
 {

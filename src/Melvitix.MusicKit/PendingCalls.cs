@@ -7,7 +7,7 @@ namespace Melvitix.MusicKit;
 /// <summary>
 /// Matches bridge responses back to the request that caused them, by id.
 ///
-/// Lives on its own — deliberately without a <see cref="MusicClient"/> in sight
+/// Lives on its own — deliberately without a <see cref="MusicKitBridge"/> in sight
 /// — so the correlation, timeout, and teardown behaviour is unit-testable
 /// without a WebView2 runtime. Everything here works on an already parsed
 /// <see cref="BridgeMessage"/>.
