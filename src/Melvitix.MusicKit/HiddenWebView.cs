@@ -188,7 +188,7 @@ internal sealed class HiddenWebView
 	}
 }
 
-public sealed record MusicSong(string Id, string Title, string ArtistName, string AlbumName,
+public sealed record MusicSong(string Id, string Title, string ArtistName, string? AlbumName,
 	TimeSpan? Duration, string? CatalogId, string? LibraryId);
 
 public sealed record MusicPlaylist(string Id, string Name, int? TrackCount, bool IsLibrary);

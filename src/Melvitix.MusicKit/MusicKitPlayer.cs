@@ -9,8 +9,8 @@ public sealed class MusicKitPlayer
     private readonly MusicKitBridge _bridge;
 
     private MusicPlaybackState _state;
-    private NowPlayingItem _nowPlaying;
-    private MusicSong _currentSong;
+    private NowPlayingItem? _nowPlaying;
+    private MusicSong? _currentSong;
     private readonly Lock _sync = new();
 
     private IReadOnlyList<MusicSong> _queue = [];
@@ -23,13 +23,13 @@ public sealed class MusicKitPlayer
     }
 
     /// <summary>Current playback state.</summary>
-    public event EventHandler<MusicPlaybackState> StateChanged;
+    public event EventHandler<MusicPlaybackState>? StateChanged;
 
     /// <summary>The queue entry now playing changed.</summary>
-    public event EventHandler<MusicSong> CurrentSongChanged;
+    public event EventHandler<MusicSong?>? CurrentSongChanged;
 
     /// <summary>A playback error occurred.</summary>
-    public event EventHandler<string> PlaybackError;
+    public event EventHandler<string>? PlaybackError;
 
     /// <summary>The queue applied to MusicKit (tracks may have been skipped).</summary>
     public IReadOnlyList<MusicSong> Queue
@@ -50,13 +50,13 @@ public sealed class MusicKitPlayer
     }
 
     /// <summary>MusicKit now-playing item, if any.</summary>
-    public NowPlayingItem NowPlaying
+    public NowPlayingItem? NowPlaying
     {
         get { lock (_sync) return _nowPlaying; }
     }
 
     /// <summary>Managed song matching <see cref="NowPlaying"/>, if any.</summary>
-    public MusicSong CurrentSong
+    public MusicSong? CurrentSong
     {
         get { lock (_sync) return _currentSong; }
     }
@@ -127,9 +127,9 @@ public sealed class MusicKitPlayer
         StateChanged?.Invoke(this, state);
     }
 
-    internal void OnNowPlayingChanged(NowPlayingItem item)
+    internal void OnNowPlayingChanged(NowPlayingItem? item)
     {
-        MusicSong song;
+        MusicSong? song;
         bool changed;
         lock (_sync)
         {

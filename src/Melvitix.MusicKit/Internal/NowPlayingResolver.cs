@@ -2,7 +2,7 @@ namespace Melvitix.MusicKit;
 
 internal static class NowPlayingResolver
 {
-    public static MusicSong Resolve(IReadOnlyList<MusicSong> queue, NowPlayingItem nowPlaying)
+    public static MusicSong? Resolve(IReadOnlyList<MusicSong> queue, NowPlayingItem? nowPlaying)
     {
         if (nowPlaying is null || queue.Count == 0)
             return null;
@@ -41,7 +41,7 @@ internal static class NowPlayingResolver
         return null;
     }
 
-    private static bool Same(string left, string right, bool ignoreCase = false) =>
+    private static bool Same(string? left, string? right, bool ignoreCase = false) =>
         !string.IsNullOrEmpty(left)
         && !string.IsNullOrEmpty(right)
         && string.Equals(left, right,

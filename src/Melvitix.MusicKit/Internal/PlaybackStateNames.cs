@@ -2,7 +2,7 @@ namespace Melvitix.MusicKit;
 
 internal static class PlaybackStateNames
 {
-    public static bool TryParse(string name, out MusicPlaybackState state)
+    public static bool TryParse(string? name, out MusicPlaybackState state)
     {
         state = MusicPlaybackState.None;
         if (string.IsNullOrWhiteSpace(name))

@@ -35,7 +35,7 @@ namespace Melvitix.MusicKit
         string CatalogId,
         string LibraryId)
     {
-        public NowPlayingItem ToModel()
+        public NowPlayingItem? ToModel()
         {
             return Id != null && Id.Length > 0
                 ? new NowPlayingItem(Id, Title, ArtistName, CatalogId, LibraryId)
