@@ -52,8 +52,8 @@ public sealed class CardServerDeveloperTokenProvider : IDeveloperTokenProvider
         PropertyNameCaseInsensitive = true,
     };
 
-    private HttpClient _http;
-    private Func<string?> _baseUrl;
+    private readonly HttpClient _http;
+    private readonly Func<string?> _baseUrl;
 
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly TimeSpan _retryBaseDelay;

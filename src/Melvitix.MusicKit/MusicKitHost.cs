@@ -442,9 +442,8 @@ public sealed class MusicKitHost : IAsyncDisposable
     internal async Task<bool> RotateIfNeededAsync(
         RotationTrigger trigger, CancellationToken ct)
     {
-        var now = DateTimeOffset.UtcNow;
         if (!_policy.ShouldRotate(
-            trigger, Player.State, DeveloperTokenExpiresAt, now))
+            trigger, Player.State, DeveloperTokenExpiresAt, DateTimeOffset.UtcNow))
         {
             return false;
         }
